@@ -105,7 +105,7 @@ namespace Ixdalin.MapViewer.Intrusion
                 INTRUSION_AREA_STATE_READY_TO_ARM,
             };
             // Fetches both area state types in a single request.
-            var states = await client.States.GetAllAsync(typeIds: ids);
+            var states = await client.States.GetAllAsync(stateTypeIds: ids);
 
             // Every area starts as unknown and not ready, so areas with no reported state still
             // get a value.

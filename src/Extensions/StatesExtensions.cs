@@ -32,7 +32,7 @@ namespace Ixdalin.MapViewer.Intrusion.Extensions
         /// </param>
         /// <returns>A collection of all states</returns>
         public static async Task<IList<State>> GetAllAsync(
-            this IStates operations, IEnumerable<string> sourceIds, IEnumerable<string> stateTypeIds, string apiVersion = default, CancellationToken cancellationToken = default)
+            this IStates operations, IEnumerable<string> sourceIds = null, IEnumerable<string> stateTypeIds = null, string apiVersion = default, CancellationToken cancellationToken = default)
         {
             // Follows the paging cursor until the service returns none, so the result holds every
             // page in order. A null sourceIds or stateTypeIds list is passed on as null.
