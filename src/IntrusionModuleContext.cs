@@ -82,10 +82,10 @@ namespace Ixdalin.MapViewer.Intrusion
         {
             // Stored option values override the initial options only when non-empty, so an empty
             // stored value keeps the value passed to the constructor.
-            var userName = provider.GetOptionValue("UserName");
+            var userName = provider.GetOptionValue("User name");
             if (!string.IsNullOrEmpty(userName)) Options.UserName = userName;
 
-            var authority = provider.GetOptionValue("AuthorityUriAddress");
+            var authority = provider.GetOptionValue("Authority address");
             if (!string.IsNullOrEmpty(authority)) Options.Authority = authority;
 
             // These references are null until this method runs; callers such as the event and area

@@ -26,8 +26,8 @@ namespace Ixdalin.MapViewer.Intrusion
         }
 
         /// <summary>
-        /// The names here are display names and differ from the keys read in
-        /// IntrusionModuleContext.InitializeAsync.
+        /// The host stores each value under its definition's name, and
+        /// IntrusionModuleContext.InitializeAsync reads it under that name.
         /// </summary>
         public static OptionDefinition[] GetOptionDefinitions()
         {
