@@ -209,6 +209,17 @@ public class IntrusionPointMapItemViewModel : DeviceMapItemViewModel
     }
 
     /// <summary>
+    /// Gets the background colour of the state that UpdateVisual found, else the base colour.
+    /// </summary>
+    public override Color BackgroundColor => _backgroundColorOverride ?? base.BackgroundColor;
+
+    /// <summary>
+    /// Gets the base tooltip, the name of the state that applies and the time of its last change when known.
+    /// </summary>
+    public override string ToolTipMapItem => base.ToolTipMapItem + Environment.NewLine + (_valueIsSet ? StateNameSet : StateNameNotSet)
+        + (_dateLastChange.HasValue ? Environment.NewLine + _dateLastChange.Value.LocalDateTime : string.Empty);
+
+    /// <summary>
     /// Saves the current properties as application default.
     /// </summary>
     public override void SavePropertiesAsDefault()
