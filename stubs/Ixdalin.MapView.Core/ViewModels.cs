@@ -82,6 +82,9 @@ namespace Ixdalin.MapView.Core.Desktop.ViewModels
         public MapElement MapElement { get; }
 
         public override string ToolTipMapItem => MapElement.Name;
+
+        /// <summary>The host calls this when the element's visual changed, such as by a new state.</summary>
+        public void OnVisualChanged() => UpdateVisual();
     }
 
     public static class PropertiesHelper
