@@ -1,6 +1,5 @@
 // A console host that does the map viewer host's part: it loads the intrusion module on a site file held
 // by the in-memory server, runs its jobs and prints what the module answers.
-using System.Text.Json;
 using Ixdalin.MapView.Client;
 using Ixdalin.MapView.Client.Models;
 using Ixdalin.MapView.Core.Utilities;
@@ -19,10 +18,6 @@ Log.Logger = new LoggerConfiguration().MinimumLevel.Warning().WriteTo.Console().
 
 // 1. The site file feeds the server; its "options" section holds the host's stored option values.
 var server = InMemoryMapViewServer.Load(args[0]);
-using var siteFile = JsonDocument.Parse(File.ReadAllText(args[0]));
-var storedOptions = siteFile.RootElement.TryGetProperty("options", out var section)
-    ? section.Deserialize<Dictionary<string, string>>()!
-    : new Dictionary<string, string>();
 var sessions = new SessionProvider(server);
 sessions.Open();
 var notifications = new NotificationProxy();
@@ -33,7 +28,7 @@ Console.WriteLine($"Module {module.ModuleId} \"{module.ModuleName}\"");
 foreach (var option in module.ModuleOptions)
     Console.WriteLine($"  option \"{option.Name}\" ({option.OptionType}{(option.IsRequired ? ", required" : "")}): {option.Description}");
 
-await Step("initialize", async () => Console.WriteLine($"  initialized: {await module.InitializeAsync(new ModuleOptionsProvider(storedOptions), null!, null!, sessions, null!, notifications)}"));
+await Step("initialize", async () => Console.WriteLine($"  initialized: {await module.InitializeAsync(new ModuleOptionsProvider(server.Site.Options), null!, null!, sessions, null!, notifications)}"));
 await Step("connect notifications", notifications.ConnectAsync);
 
 // 3. What the module provides.

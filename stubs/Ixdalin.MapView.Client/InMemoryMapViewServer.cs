@@ -19,6 +19,8 @@ namespace Ixdalin.MapView.Client
         public List<State> States { get; set; } = new();
         /// <summary>The command statuses of each device or area, by its id.</summary>
         public Dictionary<string, List<CommandStatus>> CommandStatuses { get; set; } = new();
+        /// <summary>The host's stored option values, by option name; the server does not use them.</summary>
+        public Dictionary<string, string> Options { get; set; } = new();
     }
 
     public record ExecutedCommand(string CommandId, string ElementId, IDictionary<string, string>? Parameters);
