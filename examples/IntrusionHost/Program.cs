@@ -2,6 +2,9 @@
 // by the in-memory server, runs its jobs and prints what the module answers.
 using Ixdalin.MapView.Client;
 using Ixdalin.MapView.Client.Models;
+using Ixdalin.MapView.Core.Desktop;
+using Ixdalin.MapView.Core.Desktop.SceneNodes;
+using Ixdalin.MapView.Core.Desktop.ViewModels;
 using Ixdalin.MapView.Core.Utilities;
 using Ixdalin.MapViewer.Intrusion.Extensions;
 using Serilog;
@@ -21,6 +24,7 @@ var server = InMemoryMapViewServer.Load(args[0]);
 var sessions = new SessionProvider(server);
 sessions.Open();
 var notifications = new NotificationProxy();
+var policy = new MapViewPolicy();
 
 // 2. The module, as the host creates and initializes it.
 var module = new IntrusionMapViewerModule(Log.Logger);
@@ -28,13 +32,24 @@ Console.WriteLine($"Module {module.ModuleId} \"{module.ModuleName}\"");
 foreach (var option in module.ModuleOptions)
     Console.WriteLine($"  option \"{option.Name}\" ({option.OptionType}{(option.IsRequired ? ", required" : "")}): {option.Description}");
 
-await Step("initialize", async () => Console.WriteLine($"  initialized: {await module.InitializeAsync(new ModuleOptionsProvider(server.Site.Options), null!, null!, sessions, null!, notifications)}"));
+await Step("initialize", async () => Console.WriteLine($"  initialized: {await module.InitializeAsync(new ModuleOptionsProvider(server.Site.Options), policy, null!, sessions, null!, notifications)}"));
 await Step("connect notifications", notifications.ConnectAsync);
 
 // 3. What the module provides.
 var subscriptions = new List<IAsyncDisposable>();
-await Step("subscribe to visuals", async () => subscriptions.Add(await module.SceneNodeVisualProvider.SubscribeAsync(
-    visual => Print($"  visual delivered: {visual}"))));
+// Held by their base type: off Windows, Main can't load the map item types, which reach WPF.
+var viewModels = new Dictionary<string, BaseEditorViewModel>();
+await Step("subscribe to visuals", async () => subscriptions.Add(await module.SceneNodeVisualProvider.SubscribeAsync(visual =>
+{
+    Console.WriteLine($"  visual delivered: {visual}");
+    // The host updates the map item of the element whose visual changed.
+    if (viewModels.TryGetValue(visual.Id, out var item) && item is DeviceMapItemViewModel viewModel)
+    {
+        viewModel.OnVisualChanged();
+        Console.WriteLine($"  view model of {visual.Id} updated: {viewModel.ToolTipMapItem}, background {Background(viewModel)}");
+    }
+    return Task.CompletedTask;
+})));
 await Step("subscribe to areas", async () => subscriptions.Add(await module.IntrusionAreasProvider.SubscribeAsync(
     (id, armingState) => Print($"  area {id} arming state: {armingState}"),
     (id, ready) => Print($"  area {id} ready to arm: {ready}"))));
@@ -52,6 +67,23 @@ foreach (var element in elements)
     {
         var visual = await module.SceneNodeVisualProvider.GetAsync(element);
         Console.WriteLine($"  icon set: {visual.IconSet}");
+    });
+}
+foreach (var element in elements)
+{
+    await Step($"view model of {element.Id}", async () =>
+    {
+        // The host hands the module its scene node as a map element.
+        var mapElement = new MapElement(element.Id, element.ParentId, element.ModuleId, element.Name, element.TypeId, element.TypeName,
+            element.DeviceFamily, element.Description, element.Category, element.Commands);
+        var created = await module.SceneNodeViewModelFactory.CreateMapViewModel(new SceneNodeVisualRepository(), mapElement, new MapRenderContext(), policy);
+        if (created is not DeviceMapItemViewModel viewModel)
+        {
+            Console.WriteLine("  none");
+            return;
+        }
+        viewModels[element.Id] = viewModel;
+        Console.WriteLine($"  {viewModel.GetType().Name}: tooltip \"{viewModel.ToolTipMapItem}\", background {Background(viewModel)}");
     });
 }
 await Step("intrusion areas", async () =>
@@ -131,6 +163,9 @@ static Task Print(string line)
     Console.WriteLine(line);
     return Task.CompletedTask;
 }
+
+// Read late: off Windows the example is built without WPF, whose Color type this property has.
+static object Background(MapItemViewModel item) => ((dynamic)item).BackgroundColor;
 
 static void PrintResult(CommandResult result)
     => Console.WriteLine(result.Success ? "  success" : $"  failed: {result.Error?.Code} {result.Error?.Message}");

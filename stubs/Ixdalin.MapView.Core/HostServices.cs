@@ -1,10 +1,12 @@
 // Stand-ins for the map viewer host's services that it hands to a module: session provider,
-// notification proxy and options provider.
+// notification proxy, options provider, scene node visual repository and map view policy.
 using Ixdalin.MapView.Client;
 using Ixdalin.MapView.Client.Models;
 using Ixdalin.MapView.Core.Authorization;
+using Ixdalin.MapView.Core.Desktop;
 using Ixdalin.MapView.Core.Desktop.Authorization;
 using Ixdalin.MapView.Core.Notifications;
+using Ixdalin.MapView.Core.Policies;
 
 namespace Ixdalin.MapView.Core.Utilities
 {
@@ -54,4 +56,10 @@ namespace Ixdalin.MapView.Core.Utilities
     {
         public string? GetOptionValue(string name) => values.TryGetValue(name, out var value) ? value : null;
     }
+
+    /// <summary>Stands in for the host's store of scene node visuals, which the map items are handed.</summary>
+    public class SceneNodeVisualRepository : ISceneNodeVisualRepository { }
+
+    /// <summary>Stands in for the host's map view policy; the module calls none of its members.</summary>
+    public class MapViewPolicy : IMapViewPolicy { }
 }
