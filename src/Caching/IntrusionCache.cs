@@ -22,12 +22,13 @@ namespace Ixdalin.MapViewer.Intrusion.Caching
 
         private readonly IntrusionModuleContext _context;
         /// <summary>
-        /// Areas, devices and device types are keyed by Id. Adding an Id twice during a load throws
-        /// and leaves that cache partly filled.
+        /// Areas, devices and device types are keyed by Id. Each load fills a new dictionary and
+        /// only then assigns it, and a refresh assigns empty ones, so a dictionary that callers can
+        /// see is never changed. Adding an Id twice during a load throws and leaves that cache empty.
         /// </summary>
-        private readonly Dictionary<string, Area> _areas;
-        private readonly Dictionary<string, Device> _devices;
-        private readonly Dictionary<string, DeviceType> _deviceTypes;
+        private Dictionary<string, Area> _areas;
+        private Dictionary<string, Device> _devices;
+        private Dictionary<string, DeviceType> _deviceTypes;
         private readonly List<CommandType> _commandTypes; 
         private List<StateType> _stateTypes;
         private readonly SemaphoreSlim _lock = new SemaphoreSlim(1, 1);
@@ -58,8 +59,8 @@ namespace Ixdalin.MapViewer.Intrusion.Caching
                 // on a semaphore it never acquired.
                 await _lock.WaitAsync();
                 _logger.Verbose("Clearing Intrusion cache...");
-                _devices.Clear();
-                _areas.Clear();
+                _devices = new Dictionary<string, Device>();
+                _areas = new Dictionary<string, Area>();
             }
             finally
             {
@@ -119,7 +120,8 @@ namespace Ixdalin.MapViewer.Intrusion.Caching
                 // whose Id matches a device type makes Add throw.
                 var areaTypeResults = await MapViewClient.AreaTypes.QueryAsync("IP");
 
-                results.Results.ToList().ForEach(x => this._deviceTypes.Add(x.Id, x));
+                var deviceTypes = new Dictionary<string, DeviceType>();
+                results.Results.ToList().ForEach(x => deviceTypes.Add(x.Id, x));
 
                 var areaTypes = areaTypeResults.Results.Select(item =>
                 {
@@ -129,8 +131,10 @@ namespace Ixdalin.MapViewer.Intrusion.Caching
 
                 foreach (var item in areaTypes)
                 {
-                    this._deviceTypes.Add(item.Id, item);
+                    deviceTypes.Add(item.Id, item);
                 }
+
+                this._deviceTypes = deviceTypes;
             }
            finally
             {
@@ -169,7 +173,9 @@ namespace Ixdalin.MapViewer.Intrusion.Caching
                 }
 
                 var items = await MapViewClient.Devices.QueryAllAsync("IP");
-                items.ToList().ForEach(x => this._devices.Add(x.Id, x));
+                var devices = new Dictionary<string, Device>();
+                items.ToList().ForEach(x => devices.Add(x.Id, x));
+                this._devices = devices;
             }
             finally
             {
@@ -217,10 +223,12 @@ namespace Ixdalin.MapViewer.Intrusion.Caching
 
                 // Ordered by ParentDeviceId so that, as far as Dictionary enumeration order
                 // follows insertion order, areas come out grouped by parent.
+                var areas = new Dictionary<string, Area>();
                 foreach (var item in items.OrderBy(a => a.ParentDeviceId))
                 {
-                    _areas.Add(item.Id, item);
+                    areas.Add(item.Id, item);
                 }  
+                _areas = areas;
             }
             finally
             {

@@ -24,6 +24,22 @@ public class ModuleTests
     }
 
     [Fact]
+    public async Task Areas_and_devices_handed_out_before_a_refresh_stay_as_they_were()
+    {
+        var host = await TestHost.StartAsync();
+        var context = new IntrusionModuleContext(Log.Logger, new IntrusionModuleOptions());
+        await context.InitializeAsync(new ModuleOptionsProvider(new Dictionary<string, string>()), null!, null!, host.Sessions, null!, null!);
+        var cache = new Caching.IntrusionCache(context);
+        var areas = await cache.GetAreasAsync();
+        var devices = await cache.GetDevicesAsync();
+
+        await cache.RefreshCacheAsync();
+
+        Assert.Equal(new[] { "A1" }, areas.Select(a => a.Id));
+        Assert.Equal(new[] { "P1", "PT1", "PT2" }, devices.Select(d => d.Id));
+    }
+
+    [Fact]
     public async Task Stored_options_are_read_under_the_definitions_names_and_an_empty_one_keeps_the_given_value()
     {
         var names = IntrusionModuleOptions.GetOptionDefinitions().Select(d => d.Name).ToArray();
