@@ -248,8 +248,8 @@ public class StatesRepository : IStatesRepository, IModuleService
 
         lock (_stateModels)
         {
-            // A source's first state creates its model. Later states replace State even when the
-            // visual below is kept as older.
+            // A source's first state creates its model. A later state replaces State unless the
+            // visual kept for its key is newer.
             if (!_stateModels.TryGetValue(state.SourceId, out StateModel? stateModel))
             {
                 _logger.Debug($"StatesRepository: Adding new state {state.TypeId}={state.Value}");
@@ -259,7 +259,6 @@ public class StatesRepository : IStatesRepository, IModuleService
             else
             {
                 _logger.Debug($"StatesRepository: Updating state {stateModel.State.TypeId}={stateModel.State.Value} -> {state.TypeId}={state.Value}");
-                stateModel.State = state;
             }
 
             // Check if a state visual for this device already exists
@@ -282,6 +281,8 @@ public class StatesRepository : IStatesRepository, IModuleService
                 // clears the visual for that key.
                 stateModel.StateVisuals.Remove(existingVisual);
             }
+
+            stateModel.State = state;
 
             if (stateVisual != null)
             {
