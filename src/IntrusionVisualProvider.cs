@@ -123,7 +123,7 @@ namespace Ixdalin.MapViewer.Intrusion
             var iconSet = await _iconSetProvider.GetAsync(sceneNode.TypeId);
 
             // No state is attached here, unlike visuals built from state changes.
-            var visual = new SceneNodeVisual(sceneNode.Id, sceneNode.TypeName, sceneNode.ModuleId, iconSet, null, null);
+            var visual = new SceneNodeVisual(sceneNode.Id, sceneNode.TypeId, sceneNode.ModuleId, iconSet, null, null);
 
             await ProcessAsync(visual);
 
@@ -261,7 +261,7 @@ namespace Ixdalin.MapViewer.Intrusion
                 {
                     // A failing subscriber is logged and does not stop the rest from being
                     // notified.
-                    _logger.Error("Error on invoking action", ex);
+                    _logger.Error(ex, "Error on invoking action");
                 }
             }
         }
