@@ -17,7 +17,7 @@ namespace Ixdalin.MapViewer.Intrusion.ViewModels
         /// <summary>
         /// Pack URI prefix for image resources inside this assembly.
         /// </summary>
-        public static string AssetsUriPrefix => "pack://application:,,,/Ixdalin.MapViewer.Intrusion;component//Assets/";
+        public static string AssetsUriPrefix => "pack://application:,,,/Ixdalin.MapViewer.Intrusion;component/Assets/";
 
         private static readonly Serilog.ILogger _logger = Log.ForContext<IntPanelMapItemViewModel>();
         private readonly IStatesRepository _statesRepository;

@@ -384,7 +384,7 @@ public class IntrusionPointMapItemViewModel : DeviceMapItemViewModel
         }
     }
 
-    public static string AssetsUriPrefix => "pack://application:,,,/Ixdalin.MapViewer.Intrusion;component//Assets/";
+    public static string AssetsUriPrefix => "pack://application:,,,/Ixdalin.MapViewer.Intrusion;component/Assets/";
 
     internal static Uri GetUriByIconNameAndSize(string iconName, IconSize iconSize)
     {
