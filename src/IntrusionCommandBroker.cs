@@ -177,12 +177,12 @@ namespace Ixdalin.MapViewer.Intrusion
         /// <summary>
         /// Only success and error code and message are mapped. A null service error stays null.
         /// </summary>
-        private static CommandResult AsCommandResult(Ixdalin.MapView.Client.Models.CommandResult accessCommandResult)
+        private static CommandResult AsCommandResult(Ixdalin.MapView.Client.Models.CommandResult commandResult)
         {
             return new CommandResult
             {
-                Success = accessCommandResult.Success,
-                Error = accessCommandResult.Error != null ? new Error(accessCommandResult.Error.Code, accessCommandResult.Error.Message) : null
+                Success = commandResult.Success,
+                Error = commandResult.Error != null ? new Error(commandResult.Error.Code, commandResult.Error.Message) : null
             };
         }
     }

@@ -76,7 +76,7 @@ namespace Ixdalin.MapViewer.Intrusion
                 var commandTypes = await _cache.GetCommandTypesAsync();
                 // ToDictionary throws on duplicate command type ids; the catch below then turns
                 // that into an empty result.
-                var commandTypesDictionary = commandTypes.ToDictionary(z => z.Id, y => y);
+                var commandTypesDictionary = commandTypes.ToDictionary(commandType => commandType.Id);
 
                 var deviceType = await _cache.GetDeviceTypeAsync(deviceTypeId);
                 if (deviceType == null)

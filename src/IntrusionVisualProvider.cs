@@ -198,17 +198,17 @@ namespace Ixdalin.MapViewer.Intrusion
             {
                 // The source id is looked up as a device first and then as an area. States for
                 // neither are dropped with a warning.
-                var deviceState = await _cache.GetDeviceAsync(state.SourceId);
-                if (deviceState != null)
+                var device = await _cache.GetDeviceAsync(state.SourceId);
+                if (device != null)
                 {
-                    deviceTypeId = deviceState.DeviceTypeId;
+                    deviceTypeId = device.DeviceTypeId;
                 }
                 else
                 {
-                    var areaState = await _cache.GetAreaAsync(state.SourceId);
-                    if (areaState != null)
+                    var area = await _cache.GetAreaAsync(state.SourceId);
+                    if (area != null)
                     {
-                        deviceTypeId = areaState.AreaTypeId;
+                        deviceTypeId = area.AreaTypeId;
                     }
                     else
                     {

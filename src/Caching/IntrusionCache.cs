@@ -250,7 +250,7 @@ namespace Ixdalin.MapViewer.Intrusion.Caching
                 await GetAreasAsync();
             }
 
-            return _areas.TryGetValue(id, out var device) ? device : null;
+            return _areas.TryGetValue(id, out var area) ? area : null;
         }
 
         /// <summary>

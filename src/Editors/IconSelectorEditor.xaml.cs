@@ -60,7 +60,7 @@ namespace Ixdalin.MapViewer.Intrusion.Editors
         private IntrusionPointMapItemViewModel _viewModel;
 
         // Set when this editor is used for IconNameNotSet
-        private bool _isIconName;
+        private bool _isIconNameNotSet;
 
         /// <summary>
         /// List of icons from resource dictionary.
@@ -109,7 +109,7 @@ namespace Ixdalin.MapViewer.Intrusion.Editors
                 if (_selectedItem != null)
                 {
                     Value = _selectedItem != null ? RemovePath(_selectedItem.Name) : string.Empty;
-                    if (_isIconName)
+                    if (_isIconNameNotSet)
                         _viewModel.StateNameNotSet = _selectedItem.DefaultStateName;
                     else
                         _viewModel.StateNameSet = _selectedItem.DefaultStateName;
@@ -143,8 +143,8 @@ namespace Ixdalin.MapViewer.Intrusion.Editors
             {
                 // An empty value falls back to the invisible icon, e.g. "Point_PIRIdle" gives
                 // prefix + "Point_PIRIdle_32.png".
-                string value2 = string.IsNullOrEmpty(Value) ? "InvisibleIcon" : Value;
-                return IntrusionPointMapItemViewModel.AssetsUriPrefix + value2 + "_32." + "png";
+                string iconName = string.IsNullOrEmpty(Value) ? "InvisibleIcon" : Value;
+                return IntrusionPointMapItemViewModel.AssetsUriPrefix + iconName + "_32." + "png";
             }
         }
 
@@ -184,7 +184,7 @@ namespace Ixdalin.MapViewer.Intrusion.Editors
                 // is used.
                 if (_viewModel == null)
                     return MapItemViewModel.BackgroundDefault;
-                return _isIconName ? _viewModel.BackgroundColorNotSet : _viewModel.BackgroundColorSet;
+                return _isIconNameNotSet ? _viewModel.BackgroundColorNotSet : _viewModel.BackgroundColorSet;
             }
         }
 
@@ -203,10 +203,10 @@ namespace Ixdalin.MapViewer.Intrusion.Editors
             if (_viewModel == null)
                 throw new InvalidOperationException($"Editor may only be used on {nameof(IntrusionPointMapItemViewModel)}");
 
-            // Only IconNameNotSet is accepted, so _isIconName is always true after this check.
+            // Only IconNameNotSet is accepted, so _isIconNameNotSet is always true after this check.
             if (propertyItem.PropertyName != "IconNameNotSet")
                 throw new InvalidOperationException("Property not supported: " + propertyItem.PropertyName);
-            _isIconName = propertyItem.PropertyName == "IconNameNotSet";
+            _isIconNameNotSet = propertyItem.PropertyName == "IconNameNotSet";
 
             // The handler removes itself once the view model leaves edit mode; see below.
             _viewModel.PropertyChanged += _viewModel_PropertyChanged;
