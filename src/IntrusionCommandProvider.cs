@@ -85,9 +85,9 @@ namespace Ixdalin.MapViewer.Intrusion
                     return emptyArray;
                 }
 
-                // Matches IntrusionConstants.AreaDeviceFamilyId; areas ask the area command
-                // endpoint, panels and points the device command endpoint.
-                if (deviceType.DeviceFamily == "AreaFamilies.IAreas")
+                // Areas ask the area command endpoint, panels and points the device command
+                // endpoint.
+                if (deviceType.DeviceFamily == IntrusionConstants.AreaDeviceFamilyId)
                 {
                     var areaCommands = await session.MapViewClient.AreaCommands.QueryContextAsync(IntrusionConstants.DomainId, deviceId);
                     if (areaCommands == null)
@@ -102,8 +102,8 @@ namespace Ixdalin.MapViewer.Intrusion
                     return new List<CommandDescriptor>(commands);
                 }
 
-                if (deviceType.DeviceFamily == "DeviceFamilies.IPanels"
-                    || deviceType.DeviceFamily == "DeviceFamilies.IPoints")
+                if (deviceType.DeviceFamily == IntrusionConstants.PanelDeviceFamilyId
+                    || deviceType.DeviceFamily == IntrusionConstants.PointDeviceFamilyId)
                 {
                     var deviceCommands = await session.MapViewClient.DeviceCommands.QueryContextAsync(IntrusionConstants.DomainId, deviceId);
                     if (deviceCommands == null)

@@ -19,7 +19,7 @@ namespace Ixdalin.MapViewer.Intrusion
         public const string ModuleName = "Intrusion";
 
         /// <summary>
-        /// Domain id passed to every event type and command query of this module.
+        /// Domain id passed to the event type, command, device and area queries of this module.
         /// </summary>
         public const string DomainId = "IP";
         public const string PanelDeviceFamilyId = "DeviceFamilies.IPanels";

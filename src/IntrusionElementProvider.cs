@@ -62,7 +62,7 @@ namespace Ixdalin.MapViewer.Intrusion
                 // device.
                 var sceneNodeCategory = SceneNodeCategory.IntrusionPanel;
 
-                if (deviceType.DeviceFamily == "DeviceFamilies.IPoints")
+                if (deviceType.DeviceFamily == IntrusionConstants.PointDeviceFamilyId)
                 {
                     // Points hang under their area when they have one and otherwise under their
                     // device.

@@ -24,19 +24,19 @@ namespace Ixdalin.MapViewer.Intrusion
         /// </summary>
         private static readonly IDictionary<string, IconSet> _iconSets = new Dictionary<string, IconSet>
         {
-            {"DeviceFamilies.IPoints", new IconSet(new Bitmap[]
+            {IntrusionConstants.PointDeviceFamilyId, new IconSet(new Bitmap[]
                 {
                     Resources.IntrusionPanelPoint_24,
                     Resources.IntrusionPanelPoint_48,
                 })
             },
-            {"AreaFamilies.IAreas", new IconSet(new Bitmap[]
+            {IntrusionConstants.AreaDeviceFamilyId, new IconSet(new Bitmap[]
                 {
                     Resources.IntrusionPanelArea_24,
                     Resources.IntrusionPanelArea_48,
                 })
             },
-            {"DeviceFamilies.IPanels",new IconSet(new Bitmap[]
+            {IntrusionConstants.PanelDeviceFamilyId, new IconSet(new Bitmap[]
                 {
                     Resources.IntrusionPanel_24,
                     Resources.IntrusionPanel_48,

@@ -34,14 +34,14 @@ namespace Ixdalin.MapViewer.Intrusion
 
             // Only panels and points get map item views. Every other family, including areas, gets
             // null.
-            if (sceneNode.DeviceFamily == "DeviceFamilies.IPanels")
+            if (sceneNode.DeviceFamily == IntrusionConstants.PanelDeviceFamilyId)
             {
                 BaseEditorViewModel viewModel = new IntPanelMapItemViewModel(sceneNodeVisualRepository, _statesRepository, policy, renderContext, sceneNode);
 
                 return Task.FromResult(viewModel);
             }
 
-            else if (sceneNode.DeviceFamily == "DeviceFamilies.IPoints")
+            else if (sceneNode.DeviceFamily == IntrusionConstants.PointDeviceFamilyId)
             {
                 BaseEditorViewModel viewModel = new IntrusionPointMapItemViewModel(sceneNodeVisualRepository, _statesRepository, policy, renderContext, sceneNode);
 

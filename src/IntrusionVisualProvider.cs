@@ -192,7 +192,7 @@ namespace Ixdalin.MapViewer.Intrusion
             if (state.StateTypeId.StartsWith(AREA_STATE_TYPEID))
             {
                 // All area states share this type id, whatever area they belong to.
-                deviceTypeId = "IArea";
+                deviceTypeId = IntrusionConstants.AreaDeviceTypeId;
             }
             else
             {

@@ -88,7 +88,7 @@ namespace Ixdalin.MapViewer.Intrusion.Caching
                     return _commandTypes;
                 }
 
-                var commandTypes = await MapViewClient.CommandTypes.QueryAllAsync("IP");
+                var commandTypes = await MapViewClient.CommandTypes.QueryAllAsync(IntrusionConstants.DomainId);
                 _commandTypes.AddRange(commandTypes);
             }
             finally
@@ -115,10 +115,10 @@ namespace Ixdalin.MapViewer.Intrusion.Caching
                     return _deviceTypes.Values;
                 }
 
-                var results = await MapViewClient.DeviceTypes.QueryAsync("IP");
+                var results = await MapViewClient.DeviceTypes.QueryAsync(IntrusionConstants.DomainId);
                 // Area types are merged into the same dictionary as device types, so an area type
                 // whose Id matches a device type makes Add throw.
-                var areaTypeResults = await MapViewClient.AreaTypes.QueryAsync("IP");
+                var areaTypeResults = await MapViewClient.AreaTypes.QueryAsync(IntrusionConstants.DomainId);
 
                 var deviceTypes = new Dictionary<string, DeviceType>();
                 results.Results.ToList().ForEach(x => deviceTypes.Add(x.Id, x));
@@ -172,7 +172,7 @@ namespace Ixdalin.MapViewer.Intrusion.Caching
                     return this._devices.Values;
                 }
 
-                var items = await MapViewClient.Devices.QueryAllAsync("IP");
+                var items = await MapViewClient.Devices.QueryAllAsync(IntrusionConstants.DomainId);
                 var devices = new Dictionary<string, Device>();
                 items.ToList().ForEach(x => devices.Add(x.Id, x));
                 this._devices = devices;
@@ -219,7 +219,7 @@ namespace Ixdalin.MapViewer.Intrusion.Caching
                     return _areas.Values;
                 }
 
-                var items = await MapViewClient.Areas.QueryAllAsync("IP");
+                var items = await MapViewClient.Areas.QueryAllAsync(IntrusionConstants.DomainId);
 
                 // Ordered by ParentDeviceId so that, as far as Dictionary enumeration order
                 // follows insertion order, areas come out grouped by parent.

@@ -43,7 +43,7 @@ namespace Ixdalin.MapViewer.Intrusion.Extensions
 
         public Guid ModuleId { get;  } = IntrusionConstants.ModuleGuid;
 
-        public string ModuleName { get; } = "Intrusion";
+        public string ModuleName { get; } = IntrusionConstants.ModuleName;
 
         public IEnumerable<OptionDefinition> ModuleOptions { get; } = IntrusionModuleOptions.GetOptionDefinitions();
 
