@@ -142,7 +142,7 @@ namespace Ixdalin.MapViewer.Intrusion
                     var panelName = dictDevices.Keys.Contains(area.ParentDeviceId) ? dictDevices[area.ParentDeviceId!]
                         .Name : Properties.Resources.ParentUnknown;
                     return new IntrusionArea(area.Id, area.ParentDeviceId!, panelName, 1, area.Name!,
-                        dictAreaArmingStates[area.Id]!, dictAreaReadyToArmStates[area.Id]);
+                        dictAreaArmingStates[area.Id], dictAreaReadyToArmStates[area.Id]);
                 })
                 .OrderBy(a => a.PanelName)
                 .ToList();

@@ -63,7 +63,7 @@ namespace Ixdalin.MapViewer.Intrusion
                 var ctx = context != null ? AsIntrusionCommandContext(context) : new Ixdalin.MapView.Client.Models.CommandContext();
 
                 // The element id goes as a parameter and the third argument is null.
-                Ixdalin.MapView.Client.Models.CommandResult commandResult = await client.Commands.ExecuteAsync(commandId, elementId, null, ctx);
+                var commandResult = await client.Commands.ExecuteAsync(commandId, elementId, null, ctx);
 
                 if (commandResult != null)
                 {
@@ -82,7 +82,7 @@ namespace Ixdalin.MapViewer.Intrusion
                 }
 
             }
-            catch (System.Threading.Tasks.TaskCanceledException)
+            catch (TaskCanceledException)
             {
                 _logger.Warning("Task was canceled, but will be ignored for now.");
 
@@ -166,12 +166,10 @@ namespace Ixdalin.MapViewer.Intrusion
                 }
             }
 
-            var intrusionContext = new Ixdalin.MapView.Client.Models.CommandContext
+            return new Ixdalin.MapView.Client.Models.CommandContext
             {
                 Parameters = parameters,
             };
-
-            return intrusionContext;
         }
 
         /// <summary>

@@ -95,7 +95,7 @@ namespace Ixdalin.MapViewer.Intrusion
                 if (deviceType == null)
                 {
                     // if device type could not be resolved, dont show the area element
-                    _logger.Error($"Failed to get device type intrusion area");
+                    _logger.Error("Failed to get device type intrusion area");
                     continue;
                 }
 

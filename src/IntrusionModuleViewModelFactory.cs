@@ -36,21 +36,17 @@ namespace Ixdalin.MapViewer.Intrusion
             // null.
             if (sceneNode.DeviceFamily == IntrusionConstants.PanelDeviceFamilyId)
             {
-                BaseEditorViewModel viewModel = new IntPanelMapItemViewModel(sceneNodeVisualRepository, _statesRepository, policy, renderContext, sceneNode);
-
-                return Task.FromResult(viewModel);
+                return Task.FromResult<BaseEditorViewModel>(new IntPanelMapItemViewModel(sceneNodeVisualRepository, _statesRepository, policy, renderContext, sceneNode));
             }
 
             else if (sceneNode.DeviceFamily == IntrusionConstants.PointDeviceFamilyId)
             {
-                BaseEditorViewModel viewModel = new IntrusionPointMapItemViewModel(sceneNodeVisualRepository, _statesRepository, policy, renderContext, sceneNode);
-
-                return Task.FromResult(viewModel);
+                return Task.FromResult<BaseEditorViewModel>(new IntrusionPointMapItemViewModel(sceneNodeVisualRepository, _statesRepository, policy, renderContext, sceneNode));
             }
 
             else
             {
-                return Task.FromResult((BaseEditorViewModel)null);
+                return Task.FromResult<BaseEditorViewModel>(null);
             }
         }
     }

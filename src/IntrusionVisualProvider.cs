@@ -14,7 +14,7 @@ using Serilog;
 namespace Ixdalin.MapViewer.Intrusion
 {
     /// <summary>
-    /// Provides visual informaations about Intrusion map elements.
+    /// Provides visual information about Intrusion map elements.
     /// </summary>
     public class IntrusionVisualProvider : ISceneNodeVisualProvider, IModuleService
     {
@@ -220,8 +220,7 @@ namespace Ixdalin.MapViewer.Intrusion
 
             var iconSet = await _iconSetProvider.GetAsync(deviceTypeId);
 
-            SceneNodeVisual visual = new SceneNodeVisual(state.SourceId, deviceTypeId, IntrusionConstants.ModuleId, iconSet, null, state);
-            return visual;
+            return new SceneNodeVisual(state.SourceId, deviceTypeId, IntrusionConstants.ModuleId, iconSet, null, state);
         }
 
         private async Task ProcessAsync(SceneNodeVisual visual)

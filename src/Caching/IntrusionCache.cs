@@ -123,11 +123,7 @@ namespace Ixdalin.MapViewer.Intrusion.Caching
                 var deviceTypes = new Dictionary<string, DeviceType>();
                 results.Results.ToList().ForEach(x => deviceTypes.Add(x.Id, x));
 
-                var areaTypes = areaTypeResults.Results.Select(item =>
-                {
-                    return new DeviceType(item.Id, item.DomainId, item.Name, item.Description, item.AreaFamily, item.EventTypeIds, item.StateTypeIds, item.CommandTypeIds, item.Categories, item.Tags, item.Properties);
-                }
-                );
+                var areaTypes = areaTypeResults.Results.Select(item => new DeviceType(item.Id, item.DomainId, item.Name, item.Description, item.AreaFamily, item.EventTypeIds, item.StateTypeIds, item.CommandTypeIds, item.Categories, item.Tags, item.Properties));
 
                 foreach (var item in areaTypes)
                 {
@@ -276,7 +272,7 @@ namespace Ixdalin.MapViewer.Intrusion.Caching
                 }
 
                 // Calls GetAllAsync, with no "IP" filter, unlike the other queries.
-                var stateTypes = await _context.SessionProvider.GetCurrentSession().MapViewClient.StateTypes.GetAllAsync();
+                var stateTypes = await MapViewClient.StateTypes.GetAllAsync();
                 // Assigned only after the whole list has been materialised, so the unlocked check
                 // never sees a partly built list.
                 _stateTypes = stateTypes.ToList();

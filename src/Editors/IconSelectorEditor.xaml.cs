@@ -108,7 +108,7 @@ namespace Ixdalin.MapViewer.Intrusion.Editors
                 // names untouched.
                 if (_selectedItem != null)
                 {
-                    Value = _selectedItem != null ? RemovePath(_selectedItem.Name) : string.Empty;
+                    Value = RemovePath(_selectedItem.Name);
                     if (_isIconNameNotSet)
                         _viewModel.StateNameNotSet = _selectedItem.DefaultStateName;
                     else
@@ -144,7 +144,7 @@ namespace Ixdalin.MapViewer.Intrusion.Editors
                 // An empty value falls back to the invisible icon, e.g. "Point_PIRIdle" gives
                 // prefix + "Point_PIRIdle_32.png".
                 string iconName = string.IsNullOrEmpty(Value) ? "InvisibleIcon" : Value;
-                return IntrusionPointMapItemViewModel.AssetsUriPrefix + iconName + "_32." + "png";
+                return IntrusionPointMapItemViewModel.AssetsUriPrefix + iconName + "_32.png";
             }
         }
 

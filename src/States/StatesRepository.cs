@@ -135,7 +135,7 @@ public class StatesRepository : IStatesRepository, IModuleService
             _subscriptions.Add(subscription.Id, subscription);
         }
 
-        return Task.FromResult((IAsyncDisposable)new AsyncDisposable(() =>
+        return Task.FromResult<IAsyncDisposable>(new AsyncDisposable(() =>
         {
             lock (_subscriptions)
             {
@@ -172,7 +172,7 @@ public class StatesRepository : IStatesRepository, IModuleService
 
         // Areas come before devices. Null ids are removed so the server request holds only real
         // ids.
-        var allElements = areaIds.ToList().Concat(deviceIds);
+        var allElements = areaIds.Concat(deviceIds);
 
         // Filter out null elements
         List<string> filteredElements = allElements.Where(x => x != null).ToList();

@@ -49,8 +49,7 @@ namespace Ixdalin.MapViewer.Intrusion.ViewModels
         /// </summary>
         protected override PropertyDefinitionCollection CreatePropertyDefinitions()
         {
-            var propertyDefinitionCollection = base.CreatePropertyDefinitions();
-            return propertyDefinitionCollection;
+            return base.CreatePropertyDefinitions();
         }
 
         public override IDictionary<string, string> GetProperties()

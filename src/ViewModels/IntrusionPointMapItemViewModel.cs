@@ -189,7 +189,7 @@ public class IntrusionPointMapItemViewModel : DeviceMapItemViewModel
     }
 
     /// <summary>
-    /// Gets the <c>ImageSurce</c> that depends on the visual state.
+    /// Gets the <c>ImageSource</c> that depends on the visual state.
     /// </summary>
     public override ImageSource? ImageSource
     {
